@@ -192,3 +192,5 @@ internal static class InventoryTransit
         }
     }
 }
+
+internal enum LightKind { None, Flashlight, ProFlashlight }

@@ -467,3 +467,5 @@ internal sealed class ExtractionTicket
         return Paid;
     }
 }
+
+internal enum ExtractionPhase { Pending, AwaitingOwner, Completed, Cancelled }

@@ -87,3 +87,101 @@ internal static class TransitEffects
         }
     }
 }
+
+/// <summary>
+/// One teleporter effect on an anchor, which it follows: charging rings, the arrival light burst,
+/// the sound and a camera shake, each made only when its local setting is on as the field is made.
+/// The field removes itself once duration − elapsed has passed.
+/// </summary>
+internal sealed class TransitField : MonoBehaviour
+{
+    private const int Rings = 3, Points = 32;
+    private readonly List<LineRenderer> rings = new();
+    private Transform anchor = null!;
+    private Light? burst;
+    private double duration, elapsed, born;
+    private float radius, spin;
+
+    internal static TransitField Create(Transform anchor, bool inverse, bool arrival, double duration,
+        double elapsed, float radius)
+    {
+        var host = new GameObject(Plugin.Name + (arrival ? " arrival" : inverse ? " inverse warning" : " charge"));
+        // The field unloads with the anchor's scene.
+        SceneManager.MoveGameObjectToScene(host, anchor.gameObject.scene);
+        var field = host.AddComponent<TransitField>();
+        field.anchor = anchor;
+        field.duration = duration;
+        field.elapsed = elapsed;
+        field.radius = radius;
+        field.born = Time.realtimeSinceStartupAsDouble;
+        field.spin = Random.Range(0f, 360f);
+        if (Plugin.VisualsEnabled.Value)
+        {
+            for (int i = 0; i < Rings; i++)
+            {
+                var ring = new GameObject(host.name + " ring").AddComponent<LineRenderer>();
+                ring.loop = true;
+                ring.positionCount = Points;
+                ring.widthMultiplier = .04f;
+                field.rings.Add(ring);
+            }
+            if (arrival)
+            {
+                field.burst = host.AddComponent<Light>();
+                field.burst.range = radius * 6f;
+            }
+        }
+        if (Plugin.SoundEnabled.Value)
+        {
+            float[] samples = arrival ? Soundscape.Arrival() : Soundscape.Charge(duration, inverse);
+            var clip = AudioClip.Create(host.name, samples.Length, 1, Soundscape.SampleRate, false);
+            clip.SetData(samples, 0);
+            var source = host.AddComponent<AudioSource>();
+            source.clip = clip;
+            source.volume = Plugin.EffectsVolume.Value;
+            // A field made partway through the charge starts its sound at the same point.
+            source.time = (float)Math.Min(elapsed, clip.length);
+            source.Play();
+        }
+        if (Plugin.CameraShake.Value && HUDManager.Instance != null && LocalPlayerNear(anchor.position))
+            HUDManager.Instance.ShakeCamera(ScreenShakeType.Big);
+        field.Update();
+        return field;
+    }
+
+    private static bool LocalPlayerNear(Vector3 position)
+    {
+        if (StartOfRound.Instance == null) return false;
+        foreach (var player in StartOfRound.Instance.allPlayerScripts)
+            if (player != null && player.IsOwner && player.isPlayerControlled && Vector3.Distance(player.transform.position, position) < 8f) return true;
+        return false;
+    }
+
+    private void Update()
+    {
+        double progress = (elapsed + Time.realtimeSinceStartupAsDouble - born) / duration;
+        if (anchor == null || progress >= 1)
+        {
+            Destroy(gameObject);
+            return;
+        }
+        transform.position = anchor.position;
+        // The rings tighten, climb and turn faster as the charge builds.
+        for (int i = 0; i < rings.Count; i++)
+        {
+            float size = radius * (1f - .35f * (float)progress) * (1f + .15f * i);
+            float height = .2f + i * .6f * (float)progress;
+            for (int point = 0; point < Points; point++)
+            {
+                double angle = (spin + 360 * progress * (i + 1)) * Math.PI / 180 + point * 2 * Math.PI / Points;
+                rings[i].SetPosition(point, transform.position + new Vector3((float)Math.Cos(angle) * size, height, (float)Math.Sin(angle) * size));
+            }
+        }
+        if (burst != null) burst.intensity = 12f * (1f - (float)progress);
+    }
+
+    private void OnDestroy()
+    {
+        foreach (var ring in rings) if (ring != null) Destroy(ring.gameObject);
+    }
+}
