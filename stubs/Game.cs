@@ -122,8 +122,8 @@ public class ShipTeleporter : NetworkBehaviour
     private void Update()
     {
         if (cooldownTime <= 0f) return;
-        cooldownTime -= Time.deltaTime;
-        if (cooldownTime <= 0f) buttonTrigger.interactable = true;
+        cooldownTime = Math.Max(0f, cooldownTime - Time.deltaTime);
+        if (cooldownTime == 0f) buttonTrigger.interactable = true;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -14,7 +14,7 @@ namespace UnityEngine
     {
         private static readonly List<Object> live = new();
         private bool destroyed;
-        public string name;
+        public string name = "";
 
         // Only scene objects (game objects and their components) are found and played.
         internal void Enter() => live.Add(this);
@@ -244,10 +244,7 @@ namespace UnityEngine.UI
 
 namespace UnityEngine.SceneManagement
 {
-    public struct Scene
-    {
-        public string name;
-    }
+    public struct Scene { }
 
     public static class SceneManager
     {
