@@ -31,11 +31,10 @@ namespace BepInEx
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public sealed class BepInDependency(string DependencyGUID, BepInDependency.DependencyFlags Flags) : Attribute
+    public sealed class BepInDependency : Attribute
     {
         public enum DependencyFlags { SoftDependency = 2 }
-        public string DependencyGUID { get; } = DependencyGUID;
-        public DependencyFlags Flags { get; } = Flags;
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags) { }
     }
 
     public class PluginInfo { }
@@ -63,42 +62,36 @@ namespace BepInEx.Logging
 
 namespace BepInEx.Configuration
 {
-    /// <summary>Settings kept in memory for this run.</summary>
+    /// <summary>Settings kept in memory for this run; ranges and descriptions are not kept.</summary>
     public class ConfigFile
     {
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null) =>
-            new(section, key, defaultValue, configDescription?.Description ?? "");
-
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
-            new(section, key, defaultValue, description);
+        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null) => new(section, key, defaultValue);
+        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) => new(section, key, defaultValue);
     }
 
-    public abstract class ConfigEntryBase(string section, string key, string description)
+    public abstract class ConfigEntryBase(string section, string key)
     {
         public string Section { get; } = section;
         public string Key { get; } = key;
-        public string Description { get; } = description;
         public abstract object BoxedValue { get; set; }
     }
 
-    public sealed class ConfigEntry<T>(string section, string key, T value, string description) : ConfigEntryBase(section, key, description)
+    public sealed class ConfigEntry<T>(string section, string key, T value) : ConfigEntryBase(section, key)
     {
         public T Value { get; set; } = value;
         public override object BoxedValue { get => Value; set => Value = (T)Convert.ChangeType(value, typeof(T), System.Globalization.CultureInfo.InvariantCulture); }
     }
 
-    public class ConfigDescription(string description, AcceptableValueBase acceptableValues)
+    public class ConfigDescription
     {
-        public string Description { get; } = description;
-        public AcceptableValueBase AcceptableValues { get; } = acceptableValues;
+        public ConfigDescription(string description, AcceptableValueBase acceptableValues) { }
     }
 
     public abstract class AcceptableValueBase { }
 
-    public sealed class AcceptableValueRange<T>(T minValue, T maxValue) : AcceptableValueBase
+    public sealed class AcceptableValueRange<T> : AcceptableValueBase
     {
-        public T MinValue { get; } = minValue;
-        public T MaxValue { get; } = maxValue;
+        public AcceptableValueRange(T minValue, T maxValue) { }
     }
 }
 

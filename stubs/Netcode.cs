@@ -55,7 +55,7 @@ namespace Unity.Netcode
             listener.Start();
             IsListening = IsServer = true;
             LocalClientId = ServerClientId;
-            ConnectedClients[ServerClientId] = new NetworkClient { ClientId = ServerClientId };
+            ConnectedClients[ServerClientId] = new NetworkClient();
             var accepting = listener;
             new Thread(() => Accept(accepting)) { IsBackground = true }.Start();
         }
@@ -96,7 +96,7 @@ namespace Unity.Netcode
                 {
                     if (!IsServer) return;
                     links[client] = link;
-                    ConnectedClients[client] = new NetworkClient { ClientId = client };
+                    ConnectedClients[client] = new NetworkClient();
                     OnClientConnectedCallback?.Invoke(client);
                 });
                 new Thread(() => Read(client, link)) { IsBackground = true }.Start();
@@ -179,10 +179,7 @@ namespace Unity.Netcode
         }
     }
 
-    public class NetworkClient
-    {
-        public ulong ClientId;
-    }
+    public class NetworkClient { }
 
     public struct NetworkTime
     {
