@@ -29,8 +29,8 @@ internal static class InventoryTransit
 
     internal static ulong Id(GrabbableObject item)
     {
-        // ulong.MaxValue stands for an item without a spawned network object.
-        return item != null && item.NetworkObject != null && item.NetworkObject.IsSpawned ? item.NetworkObjectId : ulong.MaxValue;
+        // NoItem stands for an item without a spawned network object.
+        return item != null && item.NetworkObject != null && item.NetworkObject.IsSpawned ? item.NetworkObjectId : Rules.NoItem;
     }
 
     /// <summary>

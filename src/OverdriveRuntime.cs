@@ -123,10 +123,9 @@ public sealed class OverdriveRuntime : MonoBehaviour
             // hello is kind 0 with version 1, the only version the host accepts.
             nextHello = Time.realtimeSinceStartup + (HasState ? 4f : 1f);
             using var writer = new FastBufferWriter(8, Allocator.Temp);
-            byte action = 0;
-            int version = 1;
-            writer.WriteValueSafe(action);
-            writer.WriteValueSafe(version);
+            const byte kind = 0;
+            writer.WriteValueSafe(kind);
+            writer.WriteValueSafe(Rules.Protocol);
             current.CustomMessagingManager.SendNamedMessage(RequestName, NetworkManager.ServerClientId, writer);
         }
     }
@@ -290,7 +289,7 @@ public sealed class OverdriveRuntime : MonoBehaviour
             if (kind == 0)
             {
                 reader.ReadValueSafe(out int version);
-                if (version == 1)
+                if (version == Rules.Protocol)
                 {
                     compatible.Add(sender);
                     if (initialized) SendState(sender);
@@ -575,7 +574,7 @@ public sealed class OverdriveRuntime : MonoBehaviour
         }
 
         GrabbableObject keep = null;
-        if (keptId != ulong.MaxValue
+        if (keptId != Rules.NoItem
             && network != null
             && network.SpawnManager.SpawnedObjects.TryGetValue(keptId, out var keepObject))
         {
@@ -687,8 +686,7 @@ public sealed class OverdriveRuntime : MonoBehaviour
         // real.
         if (network == null || !network.IsServer || !initialized) return;
         using var writer = new FastBufferWriter(128, Allocator.Temp);
-        int version = 1;
-        writer.WriteValueSafe(version);
+        writer.WriteValueSafe(Rules.Protocol);
         writer.WriteValueSafe(RelayOwned);
         writer.WriteValueSafe(RelayAllowed);
         writer.WriteValueSafe(ExtractionAllowed);
@@ -723,7 +721,7 @@ public sealed class OverdriveRuntime : MonoBehaviour
         try
         {
             reader.ReadValueSafe(out int version);
-            if (version != 1) return;
+            if (version != Rules.Protocol) return;
             // The field order must match SendState exactly.
             reader.ReadValueSafe(out RelayOwned);
             reader.ReadValueSafe(out RelayAllowed);
