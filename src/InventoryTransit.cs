@@ -46,8 +46,7 @@ internal static class InventoryTransit
         }
         if (player.currentItemSlot == 50)
         {
-            GrabbableObject onlySlot = player.ItemOnlySlot;
-            return onlySlot == item ? item : null;
+            return player.ItemOnlySlot == item ? item : null;
         }
         return player.currentItemSlot >= 0 && player.currentItemSlot < player.ItemSlots.Length && player.ItemSlots[player.currentItemSlot] == item ? item : null;
     }

@@ -695,17 +695,12 @@ public sealed class OverdriveRuntime : MonoBehaviour
         writer.WriteValueSafe(ExtractPrice);
         writer.WriteValueSafe(ChargeTime);
         writer.WriteValueSafe(CooldownTime);
-        bool pending = ticket != null;
-        writer.WriteValueSafe(pending);
-        int currentExtraction = ticket?.Id ?? -1;
-        writer.WriteValueSafe(currentExtraction);
+        writer.WriteValueSafe(ticket != null);
+        writer.WriteValueSafe(ticket?.Id ?? -1);
         // ulong.MaxValue marks that there is no target.
-        ulong extractTarget = unchecked((ulong)(ticket?.Target ?? ulong.MaxValue));
-        writer.WriteValueSafe(extractTarget);
-        double extractStarted = ticket?.Started ?? 0.0;
-        writer.WriteValueSafe(extractStarted);
-        double extractCharge = ticket?.ChargeSeconds ?? 0.0;
-        writer.WriteValueSafe(extractCharge);
+        writer.WriteValueSafe(ticket?.Target ?? ulong.MaxValue);
+        writer.WriteValueSafe(ticket?.Started ?? 0.0);
+        writer.WriteValueSafe(ticket?.ChargeSeconds ?? 0.0);
         if (destination.HasValue)
         {
             network.CustomMessagingManager.SendNamedMessage(StateName, destination.Value, writer);
