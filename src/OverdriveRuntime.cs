@@ -310,9 +310,9 @@ public sealed class OverdriveRuntime : MonoBehaviour
             else if (kind == 2)
             {
                 reader.ReadValueSafe(out int id);
-                reader.ReadValueSafe(out ulong keep);
+                reader.ReadValueSafe(out ulong keptId);
                 var pose = ReadPose(ref reader);
-                Commit(sender, id, keep, pose);
+                Commit(sender, id, keptId, pose);
             }
         }
         catch (Exception exception)
@@ -329,7 +329,7 @@ public sealed class OverdriveRuntime : MonoBehaviour
         if (id <= 0 || requestIds.TryGetValue(sender, out int seen) && id <= seen) return;
         requestIds[sender] = id;
         // Orders from the same sender less than 0.4 seconds apart are ignored silently.
-        if (lastOrder.TryGetValue(sender, out double throttled) && Now - throttled < 0.4) return;
+        if (lastOrder.TryGetValue(sender, out double last) && Now - last < 0.4) return;
         lastOrder[sender] = Now;
         // The config is re-read so the price checked against the buyer's quote is the current one.
         ReadHostConfig();
@@ -477,11 +477,11 @@ public sealed class OverdriveRuntime : MonoBehaviour
         if (network == null || network.LocalClientId != targetId) return;
         var player = Player(targetId);
         if (!ValidTarget(player)) return;
-        ulong keepId = InventoryTransit.Id(InventoryTransit.Held(player));
+        ulong keptId = InventoryTransit.Id(InventoryTransit.Held(player));
         var pose = DropPose.Capture(player);
         if (network.IsServer)
         {
-            Commit(targetId, id, keepId, pose);
+            Commit(targetId, id, keptId, pose);
             return;
         }
 
@@ -489,7 +489,7 @@ public sealed class OverdriveRuntime : MonoBehaviour
         const byte kind = 2;
         writer.WriteValueSafe(kind);
         writer.WriteValueSafe(id);
-        writer.WriteValueSafe(keepId);
+        writer.WriteValueSafe(keptId);
         WritePose(writer, pose);
         network.CustomMessagingManager.SendNamedMessage(RequestName, NetworkManager.ServerClientId, writer);
     }
@@ -759,11 +759,11 @@ public sealed class OverdriveRuntime : MonoBehaviour
             else if (kind == 2)
             {
                 reader.ReadValueSafe(out ulong targetId);
-                reader.ReadValueSafe(out ulong keeperId);
+                reader.ReadValueSafe(out ulong keptId);
                 var pose = ReadPose(ref reader);
                 reader.ReadValueSafe(out Vector3 destination);
                 reader.ReadValueSafe(out float cooldown);
-                Execute(id, targetId, keeperId, pose, destination, cooldown);
+                Execute(id, targetId, keptId, pose, destination, cooldown);
             }
             else if (kind == 3)
             {
