@@ -5,7 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using BepInEx.Bootstrap;
 using GameNetcodeStuff;
@@ -25,7 +24,6 @@ public sealed class Game : IDisposable
     {
         ["terminal"] = new(1f, 0f, 0f), ["pad"] = new(4f, 0f, 3f), ["outside"] = new(30f, -120f, 60f),
     };
-    private static readonly FieldInfo Cooldown = typeof(ShipTeleporter).GetField("cooldownTime", BindingFlags.Instance | BindingFlags.NonPublic);
     private static readonly (string Name, float Weight)[] Kit =
         [("Shovel", 1.08f), ("Pro-flashlight", 1.05f), ("Flashlight", 1.02f), ("Belt bag", 1.04f), ("Walkie-talkie", 1.01f), ("Key", 1.03f)];
 
@@ -218,7 +216,7 @@ public sealed class Game : IDisposable
         }
         foreach (var item in Object.FindObjectsOfType<GrabbableObject>().Where(item => item.transform.parent == null))
             Console.WriteLine($"On the floor: {Name(item)} at {item.transform.position}");
-        Console.WriteLine($"Credits ${Terminal.groupCredits}; teleporter cooldown {Cooldown.GetValue(Regular):0.0} s, inverse {Cooldown.GetValue(Inverse):0.0} s");
+        Console.WriteLine($"Credits ${Terminal.groupCredits}; teleporter cooldown {TeleporterPatches.Cooldown(Regular):0.0} s, inverse {TeleporterPatches.Cooldown(Inverse):0.0} s");
         var effects = Object.FindObjectsOfType<GameObject>().Where(body => body.name.StartsWith(Plugin.Name, StringComparison.Ordinal)).Select(body => body.name);
         Console.WriteLine("Effects: " + (effects.Any() ? string.Join(", ", effects) : "none"));
     }

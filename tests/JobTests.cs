@@ -61,9 +61,11 @@ public class Jobs
     {
         var client = new GameObject("Client").AddComponent<NetworkManager>();
         client.StartClient(port);
-        if (hello) Send(client, writer => { writer.WriteValueSafe((byte)0); writer.WriteValueSafe(1); });
+        if (hello) Hello(client);
         return client;
     }
+
+    private static void Hello(NetworkManager client) => Send(client, writer => { writer.WriteValueSafe((byte)0); writer.WriteValueSafe(1); });
 
     private static void Send(NetworkManager client, Action<FastBufferWriter> write)
     {
@@ -304,7 +306,7 @@ public class Jobs
         game.Command("confirm");
         Until(game, () => Screen(game).Contains("Waiting for compatible Teleporter Overdrive installations on every player."));
 
-        Send(client, writer => { writer.WriteValueSafe((byte)0); writer.WriteValueSafe(1); });
+        Hello(client);
         Until(game, () => state.Ready);
         Assert.Equal((1, true, 650), state);
         Send(client, writer => { writer.WriteValueSafe((byte)1); writer.WriteValueSafe(1); writer.WriteValueSafe((byte)1); writer.WriteValueSafe(650); writer.WriteValueSafe(ulong.MaxValue); });
